@@ -881,6 +881,39 @@ namespace Produkcja
         }
 
         /// <summary>
+        /// Prints one document received from the panel with the print method of the protocol
+        /// setting, as Dokument (paragony or faktury), online or not after CzyOnline. Returns that
+        /// method's result, or 0 for an unknown protocol.
+        /// </summary>
+        public static int PrintFiscalReceipt(XElement lvDokument)
+        {
+            string lvId = (string)lvDokument.Element("id");
+            string lvNumber = (string)lvDokument.Element("number");
+            XElement lvRP = lvDokument.Element("items");
+            string lvDaneStopka = (string)lvDokument.Element("footer");
+            string lvFormaPlatnosci = (string)lvDokument.Element("payment");
+            string lvTerminPlatnosci = (string)lvDokument.Element("term");
+            XElement lvNabywca = lvDokument.Element("buyer");
+            XElement lvRecStawki = lvDokument.Element("rates");
+            int lvCount = lvRP.Elements().Count();
+            string lvTypDokument = Settings.Default.Dokument;
+            string lvDrukarkaFiskalnaType = Settings.Default.Protokol.ToLower().Trim();
+            if (lvDrukarkaFiskalnaType.Equals("thermal"))
+            {
+                return PrintFiscalReceiptThemo(lvId, lvNumber, lvRP, lvCount, lvDaneStopka, lvTypDokument, lvFormaPlatnosci, lvTerminPlatnosci, lvNabywca, lvRecStawki);
+            }
+            else if (lvDrukarkaFiskalnaType.Equals("posnet"))
+            {
+                return PrintFiscalReceiptThermal(lvId, lvNumber, lvRP, lvCount, lvDaneStopka, lvTypDokument, lvFormaPlatnosci, lvTerminPlatnosci, lvNabywca, lvRecStawki, Settings.Default.CzyOnline);
+            }
+            else if (lvDrukarkaFiskalnaType.Equals("novitus"))
+            {
+                return PrintFiscalReceiptNovitus(lvId, lvNumber, lvRP, lvCount, lvDaneStopka, lvTypDokument, lvFormaPlatnosci, lvTerminPlatnosci, lvNabywca, lvRecStawki);
+            }
+            return 0;
+        }
+
+        /// <summary>
         /// Chooses a daily report routine based on the protocol setting. "thermal" uses the THERMAL
         /// control, and "posnet" uses the Posnet path, whose method is confusingly named
         /// ...Thermal. Novitus and unknown values do nothing. A null setting makes ToLower throw.
