@@ -642,15 +642,12 @@ namespace Produkcja
             try
             {
                 lvPF = new OICFiscalPrinterClass();
-                // The driver is set only when lvTypDokument is "0". For receipts and invoices this
-                // condition is false, so the library's default driver stays in place.
-                if (lvTypDokument.Equals("0"))
-                {
-                    if (string.IsNullOrEmpty(Settings.Default.PrinterDriverNovitus)) 
-                        lvPF.PrinterDriver = "HD ONLINE PL 1.0";
-                    else 
-                        lvPF.PrinterDriver = Settings.Default.PrinterDriverNovitus;
-                }
+                // The driver saved in the settings is set for every document; with none saved it
+                // is "HD ONLINE PL 1.0", as Window2 offers it.
+                if (string.IsNullOrEmpty(Settings.Default.PrinterDriverNovitus)) 
+                    lvPF.PrinterDriver = "HD ONLINE PL 1.0";
+                else 
+                    lvPF.PrinterDriver = Settings.Default.PrinterDriverNovitus;
 
                 lvPF.PortName = lvPort;
 
@@ -1187,19 +1184,25 @@ namespace Produkcja
                 {
                     Directory.CreateDirectory(path + @"\" + UtilsFiscal.nazwa);
                 }
-                path = path + @"\" + UtilsFiscal.nazwa;
             }
             catch (Exception exception)
             {
                 UtilsFiscal.LogInfo(exception.Message);
             }
-            DateTime now = DateTime.Now;
-            now = now.Date;
-            string str = now.ToShortDateString();
-            using (StreamWriter writer = File.AppendText(path + @"\" + str.Replace("/", "_").Replace(@"\", "_") + "_dzialania.txt"))
+            using (StreamWriter writer = File.AppendText(GetPlikDzialania()))
             {
                 UtilsFiscal.Log(pmText, writer);
             }
+        }
+
+        /// <summary>
+        /// Today's activity file, which LogDzialania writes and WindowDzialania shows: named after
+        /// the short date as LogInfo names its log, under nazwa in the ApplicationData folder.
+        /// </summary>
+        public static string GetPlikDzialania()
+        {
+            string str = DateTime.Now.Date.ToShortDateString();
+            return UtilsFiscal.GetExeDir() + @"\" + UtilsFiscal.nazwa + @"\" + str.Replace("/", "_").Replace(@"\", "_") + "_dzialania.txt";
         }
 
         public static string GetExeDir()

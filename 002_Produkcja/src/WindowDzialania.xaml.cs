@@ -15,9 +15,9 @@ namespace Produkcja
             InitializeComponent();
 
             Paragraph para = new Paragraph();
-            string plik = UtilsFiscal.GetExeDir() + @"\dzialania.txt";
-            // Shows the whole activity file as one paragraph, or a fixed message when the file
-            // does not exist.
+            string plik = UtilsFiscal.GetPlikDzialania();
+            // Shows today's activity file, which LogDzialania writes, as one paragraph, or a fixed
+            // message when nothing was recorded today.
             if (System.IO.File.Exists(plik))
             {
                 para.Inlines.Add(System.IO.File.ReadAllText(plik));
