@@ -104,7 +104,7 @@ namespace OICFiscalPrinterLib
 
         private static string Money(decimal value)
         {
-            return value.ToString("0.00", CultureInfo.InvariantCulture);
+            return value.ToString("0.00##", CultureInfo.InvariantCulture);
         }
 
         private static string Number(double value)

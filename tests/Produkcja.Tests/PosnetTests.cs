@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Produkcja.Properties;
 using Xunit;
@@ -7,9 +9,21 @@ namespace Produkcja.Tests
 {
     public class PosnetTests
     {
+        private static readonly XElement Nabywca = XElement.Parse("<buyer><name>Firma Sp. z o.o.</name><nip>123,456</nip><address>ul. Prosta 1</address><zip>00-001</zip><city>Warszawa</city><country>PL</country></buyer>");
+
         public PosnetTests()
         {
             Stanowisko.Przygotuj();
+        }
+
+        private static int Drukuj(string typ, string platnosc = "gotówka", string stopka = "", bool online = false)
+        {
+            return UtilsFiscal.PrintFiscalReceiptThermal("1", "FV/1", Stanowisko.Pozycje("Kawa;23;12.50;2;szt"), 1, stopka, typ, platnosc, "14 dni", Nabywca, Stanowisko.Stawki, online);
+        }
+
+        private static string[] Papier()
+        {
+            return Stanowisko.Oderwij(Stanowisko.PapierPosnet);
         }
 
         [Fact]
@@ -26,7 +40,7 @@ namespace Produkcja.Tests
                 "trline\tna,Cukier\tvt,1\tpr,320\til,0.5\twa,160\tjm,kg",
                 "trpayment\tty,0\tre,0\twa,2660",
                 "trend\tto,2660\tfp,2660\tfe,1",
-                "close" }, File.ReadAllLines(Stanowisko.PapierPosnet));
+                "close" }, Papier());
         }
 
         [Fact]
@@ -47,6 +61,93 @@ namespace Produkcja.Tests
             Assert.Contains("trline\tna,Kawa\tvt,0\tpr,1250\til,2\twa,2500\tjm,szt", papier);
             Assert.Contains("trline\tna,Cukier\tvt,1\tpr,320\til,0.5\twa,160\tjm,kg", papier);
             Assert.Contains("trend\tto,2660\tfp,2660\tfe,1", papier);
+        }
+
+        [Fact]
+        public void FakturaOnlineIOffline()
+        {
+            string dlugaLinia = new string('x', 45);
+            Assert.Equal(1, Drukuj("faktury", "przelew", "Dziękujemy$$$" + dlugaLinia, true));
+            Assert.Equal(new[] {
+                "open\tCOM1,9600,8,N,1,S",
+                "trcancel",
+                "trfvinit\tcc,0\tln,40",
+                "trfvfreedata\ttx,Dziękujemy\tsc,2",
+                "trfvfreedata\ttx," + new string('x', 39) + "\tsc,2",
+                "trfvbuyer\tni,123456\tsc,0\tna,Firma Sp. z o.o.\tad,ul. Prosta 1\t00-001 Warszawa",
+                "trfvnumber\tnb,FV/1\tsc,0",
+                "trline\tna,Kawa\tvt,0\tpr,1250\til,2\twa,2500\tjm,szt",
+                "trend\tto,2500",
+                "close" }, Papier());
+
+            Assert.Equal(1, Drukuj("faktury", "przelew", "Dziękujemy", false));
+            Assert.Equal(new[] {
+                "open\tCOM1,9600,8,N,1,S",
+                "trcancel",
+                "trfvinit\tnb,FV/1\tni,123456\tna,Firma Sp. z o.o.\tul. Prosta 1\t00-001 Warszawa\tpd,14 dni\tpt,przelew\tcc,0",
+                "trline\tna,Kawa\tvt,0\tpr,1250\til,2\twa,2500\tjm,szt",
+                "trfvcomment\tnc,Dziękujemy",
+                "trend\tto,2500",
+                "close" }, Papier());
+        }
+
+        [Fact]
+        public void FormyPlatnosciParagonu()
+        {
+            List<string> platnosci = new List<string>();
+            foreach (var (platnosc, online) in new[] { ("gotówka", false), ("gotowka", false), ("Karta Visa", false), ("przelew", true), ("przelew", false) })
+            {
+                Assert.Equal(1, Drukuj("paragony", platnosc, "", online));
+                platnosci.Add(Papier().Single(l => l.StartsWith("trpayment")));
+            }
+            Assert.Equal(new[] {
+                "trpayment\tty,0\tre,0\twa,2500",
+                "trpayment\tty,0\tre,0\twa,2500",
+                "trpayment\tty,2\tre,0\twa,2500",
+                "trpayment\tty,8\tre,0\twa,2500",
+                "trpayment\tty,6\tre,0\twa,2500" }, platnosci);
+        }
+
+        [Fact]
+        public void StopkaParagonuPoZakonczeniu()
+        {
+            Assert.Equal(1, Drukuj("paragony", "gotówka", "Zapraszamy ponownie"));
+            Assert.Equal(new[] {
+                "trend\tto,2500\tfp,2500\tfe,0",
+                "trftrln\tid,25\tna,Zapraszamy ponownie",
+                "trftrend",
+                "close" }, Papier().Skip(5));
+        }
+
+        [Fact]
+        public void StatusyAnulowaniaZamykajaUrzadzenie()
+        {
+            Stanowisko.POS_StubSetStatus("trline", 0x430ABA);
+            Assert.Equal(-3, Drukuj("paragony"));
+            Assert.Equal(new[] { "trline\tna,Kawa\tvt,0\tpr,1250\til,2\twa,2500\tjm,szt", "trcancel", "close" }, Papier().Skip(3));
+
+            Stanowisko.POS_StubSetStatus("trcancel", 0x10006);
+            Assert.Equal(-4, Drukuj("paragony"));
+            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel", "close" }, Papier());
+        }
+
+        [Fact]
+        public void BladPrzerywaWydrukIDajeZero()
+        {
+            Assert.Equal(0, Drukuj("rachunki"));
+            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel" }, Papier());
+
+            Stanowisko.POS_StubSetStatus("trinit", 5);
+            Assert.Equal(0, Drukuj("paragony"));
+            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel", "trinit\tbm,1" }, Papier());
+        }
+
+        [Fact]
+        public void StatusZamknieciaFakturyNiePrzerywa()
+        {
+            Stanowisko.POS_StubSetStatus("trend", 5);
+            Assert.Equal(1, Drukuj("faktury", "przelew", "", true));
+            Assert.Equal(new[] { "trend\tto,2500", "close" }, Papier().Skip(6));
         }
     }
 }

@@ -41,6 +41,14 @@ namespace Produkcja.Tests
             Settings.Default.PortPredkosc = "9600";
         }
 
+        /// <summary>What the printer printed since the last call: the paper is torn off.</summary>
+        public static string[] Oderwij(string papier)
+        {
+            string[] linie = File.ReadAllLines(papier);
+            File.Delete(papier);
+            return linie;
+        }
+
         public static XElement Pozycje(params string[] pozycje)
         {
             XElement items = new XElement("items");
