@@ -76,7 +76,7 @@ namespace OICFiscalPrinterLib
 
         public void Add(int paymentType, string label, decimal amount, string description)
         {
-            Lines.Add(paymentType.ToString() + " " + label + amount.ToString("0.00", CultureInfo.InvariantCulture) + " " + description);
+            Lines.Add(paymentType.ToString() + " " + label + OICFiscalPrinterClass.Money(amount) + " " + description);
         }
     }
 
@@ -102,7 +102,7 @@ namespace OICFiscalPrinterLib
             File.AppendAllText(PaperFile, line + Environment.NewLine);
         }
 
-        private static string Money(decimal value)
+        internal static string Money(decimal value)
         {
             return value.ToString("0.00##", CultureInfo.InvariantCulture);
         }
