@@ -124,15 +124,16 @@ namespace Produkcja
 
         /// <summary>
         /// Prints a receipt ("paragony") or an invoice ("faktury") through the Posnet library. Any
-        /// other document type throws and returns 0. Returns 1 on success, 0 after an exception,
-        /// and -3 or -4 after the device was reset on a cancel status. lvNabywca is read only for
-        /// invoices and must contain name, nip, address, zip, city and country; a missing element
-        /// throws.
+        /// other document type throws and returns 0, after closing the device. Returns 1 on
+        /// success, 0 after an exception, and -3 or -4 after the device was reset on a cancel
+        /// status at any step. lvNabywca is read only for invoices and must contain name, nip,
+        /// address, zip, city and country; a missing element throws.
         /// </summary>
         public static int PrintFiscalReceiptThermal(string lvId, string lvNumber, XElement lvRP, int lvCount, string lvDaneStopka, string lvTypDokument, string lvFormaPlatnosci, string lvTerminPlatnosci, XElement lvNabywca, XElement lvRecStawki,bool czyOnline)
         {
             int lvResult = -1;
             IntPtr hDevice = IntPtr.Zero;
+            IntPtr hLocalDevice = IntPtr.Zero;
             uint lvStatus = 0;
             LogDzialania("Wydruk dokumentu " + lvTypDokument + " " + lvNumber);
             try
@@ -145,7 +146,7 @@ namespace Produkcja
                 hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
                 POS_SetDebugLevel(hDevice, 0xFFFFFFFF - 1);
                 POS_SetDeviceParam(hDevice, POSNET_DEV_PARAM_COMSETTINGS, lvPort + "," + lvSpeed.ToString() + ",8,N,1,S");
-                IntPtr hLocalDevice = POS_OpenDevice(hDevice);
+                hLocalDevice = POS_OpenDevice(hDevice);
                 // If the device fails to open, the error is only logged. The method still goes on
                 // and sends trcancel with a null local handle, and that call's status decides the
                 // outcome.
@@ -158,15 +159,16 @@ namespace Produkcja
                 }
 
                 // trcancel runs first so that any transaction left open on the printer is
-                // abandoned before a new document starts. Its -4 result means RequestFiscal has
-                // already closed and destroyed both handles, so the method must return at once and
-                // must not reach the close calls at the end.
+                // abandoned before a new document starts. A -3 or -4 result, here or at any later
+                // step, means RequestFiscal has already closed and destroyed both handles, so the
+                // method must return at once and must not reach the close calls at the end.
                 lvResult = RequestFiscal(hDevice, hLocalDevice, "trcancel", "");
-                if (lvResult == -4) { return lvResult; }
+                if (lvResult < 0) { return lvResult; }
 
                 if (lvTypDokument.Equals("paragony"))
                 {
-                    RequestFiscal(hDevice, hLocalDevice, "trinit", "bm,1");
+                    lvResult = RequestFiscal(hDevice, hLocalDevice, "trinit", "bm,1");
+                    if (lvResult < 0) { return lvResult; }
                 }
                 else if (lvTypDokument.Equals("faktury"))
                 {
@@ -190,7 +192,8 @@ namespace Produkcja
 
                     if (czyOnline)
                     {
-                        RequestFiscal(hDevice, hLocalDevice, "trfvinit", "cc,0\nln,40");
+                        lvResult = RequestFiscal(hDevice, hLocalDevice, "trfvinit", "cc,0\nln,40");
+                        if (lvResult < 0) { return lvResult; }
 
                         // Buyer name and address travel as extra pushed parameters and not inside
                         // the argument string, so that the newline between the street and "zip
@@ -212,13 +215,16 @@ namespace Produkcja
                                         // for example, a 45-character line prints 39 characters. A
                                         // line of exactly 40 is kept whole.
                                         if (lvStopkaPozT.Length > 40) lvStopkaPozT = lvStopkaPozT.Substring(0, 39);
-                                        RequestFiscal(hDevice, hLocalDevice, "trfvfreedata", "tx," + lvStopkaPozT + "\nsc,2");
+                                        lvResult = RequestFiscal(hDevice, hLocalDevice, "trfvfreedata", "tx," + lvStopkaPozT + "\nsc,2");
+                                        if (lvResult < 0) { return lvResult; }
                                     }
                                 }
                             }
                         }
-                        RequestFiscal(hDevice, hLocalDevice, "trfvbuyer", "ni," + lvBuyerNIP + "\nsc,0", lvListBuyer);
-                        RequestFiscal(hDevice, hLocalDevice, "trfvnumber", "nb," + lvNumber + "\nsc,0");
+                        lvResult = RequestFiscal(hDevice, hLocalDevice, "trfvbuyer", "ni," + lvBuyerNIP + "\nsc,0", lvListBuyer);
+                        if (lvResult < 0) { return lvResult; }
+                        lvResult = RequestFiscal(hDevice, hLocalDevice, "trfvnumber", "nb," + lvNumber + "\nsc,0");
+                        if (lvResult < 0) { return lvResult; }
                     }
                     else
                     {
@@ -226,7 +232,8 @@ namespace Produkcja
                         // newlines after the buyer name, street and zip/city are read by the
                         // device as parameter separators, so any comma or newline inside buyer
                         // data changes how the line is split.
-                        RequestFiscal(hDevice, hLocalDevice, "trfvinit", "nb," + lvNumber + "\nni," + lvBuyerNIP + "\nna," + lvBuyerName + "\n" + lvBuyerData1 + "\n" + lvBuyerPostzip + " " + lvBuyerPostcity + "\npd," + lvTerminPlatnosci + "\npt," + lvFormaPlatnosci + "\ncc,0");
+                        lvResult = RequestFiscal(hDevice, hLocalDevice, "trfvinit", "nb," + lvNumber + "\nni," + lvBuyerNIP + "\nna," + lvBuyerName + "\n" + lvBuyerData1 + "\n" + lvBuyerPostzip + " " + lvBuyerPostcity + "\npd," + lvTerminPlatnosci + "\npt," + lvFormaPlatnosci + "\ncc,0");
+                        if (lvResult < 0) { return lvResult; }
                     }
                 }
                 else
@@ -276,10 +283,7 @@ namespace Produkcja
                     // passes through unchanged.
                     if (jmPoz.Length > 4) jmPoz = jmPoz.Substring(0, 3);
                     lvResult = RequestFiscal(hDevice, hLocalDevice, "trline", "na," + lvPozName + "\nvt," + lvVat + "\npr," + lvCashAmountS + "\nil," + fdPozCountWhole.ToString().Replace(',', '.') + "\nwa," + lvCashAmountS2 + "\njm," + jmPoz);
-                    // Only -3 stops the run here. A -4 cannot come from trline after the opening
-                    // trcancel succeeded in the same way, but if it did, the loop would continue
-                    // on handles that have already been closed.
-                    if (lvResult == -3) { return lvResult; }
+                    if (lvResult < 0) { return lvResult; }
 
                     lvCounter = lvCounter + 1;
                     suma = suma + fdPozAmount;
@@ -312,12 +316,16 @@ namespace Produkcja
                     if (!string.IsNullOrEmpty(lvDaneStopka))
                         lvDaneKoniec = "0";
 
-                        RequestFiscal(hDevice, hLocalDevice, "trpayment", "ty,"+lvFormaPlat+"\nre,0\nwa," + lvSuma2);
-                        RequestFiscal(hDevice, hLocalDevice, "trend", "to," + lvSuma2 + "\nfp," + lvSuma2 + "\nfe," + lvDaneKoniec);
+                        lvResult = RequestFiscal(hDevice, hLocalDevice, "trpayment", "ty,"+lvFormaPlat+"\nre,0\nwa," + lvSuma2);
+                        if (lvResult < 0) { return lvResult; }
+                        lvResult = RequestFiscal(hDevice, hLocalDevice, "trend", "to," + lvSuma2 + "\nfp," + lvSuma2 + "\nfe," + lvDaneKoniec);
+                        if (lvResult < 0) { return lvResult; }
                         if (!string.IsNullOrEmpty(lvDaneStopka))
                         {
-                            RequestFiscal(hDevice, hLocalDevice, "trftrln", "id,25\nna," + lvDaneStopka);
-                            RequestFiscal(hDevice, hLocalDevice, "trftrend", "");
+                            lvResult = RequestFiscal(hDevice, hLocalDevice, "trftrln", "id,25\nna," + lvDaneStopka);
+                            if (lvResult < 0) { return lvResult; }
+                            lvResult = RequestFiscal(hDevice, hLocalDevice, "trftrend", "");
+                            if (lvResult < 0) { return lvResult; }
                         }
                 }
                 else if (lvTypDokument.Equals("faktury"))
@@ -328,16 +336,18 @@ namespace Produkcja
                     }
                     else
                     {
-                        if (!string.IsNullOrEmpty(lvDaneStopka)) RequestFiscal(hDevice, hLocalDevice, "trfvcomment", "nc," + lvDaneStopka);
+                        if (!string.IsNullOrEmpty(lvDaneStopka)) lvResult = RequestFiscal(hDevice, hLocalDevice, "trfvcomment", "nc," + lvDaneStopka);
+                        if (lvResult < 0) { return lvResult; }
                     }
                     // The closing trend for an invoice is sent with valid=false, so a non-zero
                     // status at this step is logged but does not throw, and the method still
                     // reports 1.
-                    RequestFiscal(hDevice, hLocalDevice, "trend", "to," + lvSuma2,null,false);
+                    lvResult = RequestFiscal(hDevice, hLocalDevice, "trend", "to," + lvSuma2,null,false);
+                    if (lvResult < 0) { return lvResult; }
                 }
 
                 // These close calls are reached only on the success path. If an exception is
-                // thrown anywhere above, neither handle is closed or destroyed here.
+                // thrown anywhere above, the catch below closes and destroys the handles.
                 POS_CloseDevice(hLocalDevice);
                 POS_DestroyDeviceHandle(hDevice);
                 lvResult = 1;
@@ -345,6 +355,7 @@ namespace Produkcja
             catch(Exception ex)
             {
                 LogInfo(ex.Message);
+                CancelDevice(hDevice, hLocalDevice);
                 lvResult = 0;
             }
             return lvResult;
@@ -412,10 +423,11 @@ namespace Produkcja
             // Two status codes are handled specially and both free the device handles. 0x10006
             // (65542) only closes the device and returns -4. 0x430ABA (4393018) first cancels the
             // transaction and then closes the device, returning -3. In both paths the request is
-            // left to the cancel helpers and is not destroyed at the bottom, and the handles are
-            // no longer usable afterwards.
+            // destroyed before the device is closed, by CancelTran in the second, and the handles
+            // are no longer usable afterwards.
             if (lvStatus == 0x10006) {
                 LogInfo("stat == 65542 trcancel");
+                POS_DestroyRequest(hRequest);
                 CancelDevice(hDevice, hLocalDevice);
                 return -4;
             } else if (lvStatus == 0x430ABA) {
@@ -442,6 +454,7 @@ namespace Produkcja
                 IntPtr pLali = POS_GetErrorString(lvStatus, "pl");
                 string lvMessa = Marshal.PtrToStringAnsi(pLali);
                 LogInfo(lvMessa + " $ " + pLali.ToString());
+                POS_DestroyRequest(hRequest);
                 throw new Exception("status: " + lvStatus.ToString() + " - " + pmCommand + ": " + pmArgum);
             }
             else if (lvStatus != 0 & !valid)
@@ -970,12 +983,13 @@ namespace Produkcja
         }
 
         /// <summary>
-        /// Opens the cash drawer through Posnet. The handles are never closed or destroyed here,
-        /// except when RequestFiscal tears them down on one of its special status codes.
+        /// Opens the cash drawer through Posnet. The handles are closed and destroyed in finally,
+        /// unless RequestFiscal already tore them down on one of its special status codes.
         /// </summary>
         public static void OpenDrawerThermal()
         {
             IntPtr hDevice = IntPtr.Zero;
+            IntPtr hLocalDevice = IntPtr.Zero;
             uint lvStatus = 0;
 
             try
@@ -986,7 +1000,7 @@ namespace Produkcja
                 hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
                 POS_SetDebugLevel(hDevice, 0xFFFFFFFF - 1);
                 POS_SetDeviceParam(hDevice, POSNET_DEV_PARAM_COMSETTINGS, lvPort + "," + lvSpeed.ToString() + ",8,N,1,S");
-                IntPtr hLocalDevice = POS_OpenDevice(hDevice);
+                hLocalDevice = POS_OpenDevice(hDevice);
                 if (hLocalDevice == IntPtr.Zero)
                 {
                     lvStatus = POS_GetError(hDevice);
@@ -994,7 +1008,8 @@ namespace Produkcja
                     string lvMessa = Marshal.PtrToStringAnsi(pLali);
                     LogInfo(lvMessa);
                 }
-                RequestFiscal(hDevice, hLocalDevice, "opendrwr", "");
+                // -3 and -4 mean RequestFiscal has already closed and destroyed both handles.
+                if (RequestFiscal(hDevice, hLocalDevice, "opendrwr", "") < 0) { hDevice = IntPtr.Zero; hLocalDevice = IntPtr.Zero; }
             }
             catch (Exception ex)
             {
@@ -1003,6 +1018,7 @@ namespace Produkcja
             }
             finally
             {
+                CancelDevice(hDevice, hLocalDevice);
             }
         }
 
@@ -1026,12 +1042,13 @@ namespace Produkcja
 
 
         /// <summary>
-        /// Prints the Posnet daily report. The handles stay open afterwards, as in
+        /// Prints the Posnet daily report. The handles are closed afterwards, as in
         /// OpenDrawerThermal.
         /// </summary>
         public static void PrintFiscalDailyReportThermal()
         {
             IntPtr hDevice = IntPtr.Zero;
+            IntPtr hLocalDevice = IntPtr.Zero;
             uint lvStatus = 0;
 
             try
@@ -1042,7 +1059,7 @@ namespace Produkcja
                 hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
                 POS_SetDebugLevel(hDevice, 0xFFFFFFFF - 1);
                 POS_SetDeviceParam(hDevice, POSNET_DEV_PARAM_COMSETTINGS, lvPort + "," + lvSpeed.ToString() + ",8,N,1,S");
-                IntPtr hLocalDevice = POS_OpenDevice(hDevice);
+                hLocalDevice = POS_OpenDevice(hDevice);
                 if (hLocalDevice == IntPtr.Zero)
                 {
                     lvStatus = POS_GetError(hDevice);
@@ -1050,7 +1067,8 @@ namespace Produkcja
                     string lvMessa = Marshal.PtrToStringAnsi(pLali);
                     LogInfo(lvMessa);
                 }
-                    RequestFiscal(hDevice, hLocalDevice, "dailyrep", "");
+                    // -3 and -4 mean RequestFiscal has already closed and destroyed both handles.
+                    if (RequestFiscal(hDevice, hLocalDevice, "dailyrep", "") < 0) { hDevice = IntPtr.Zero; hLocalDevice = IntPtr.Zero; }
             }
             catch(Exception ex)
             {
@@ -1059,6 +1077,7 @@ namespace Produkcja
             }
             finally
             {
+                CancelDevice(hDevice, hLocalDevice);
             }
         }
 

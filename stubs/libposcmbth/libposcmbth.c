@@ -91,9 +91,11 @@ unsigned int POS_CloseDevice(void *hLocalDevice)
     return 0;
 }
 
+/* The handle is not freed, so that a call made on it after it was destroyed shows on the paper
+ * instead of crashing the program. */
 unsigned int POS_DestroyDeviceHandle(void *hGlobalDevice)
 {
-    free(hGlobalDevice);
+    (void)hGlobalDevice;
     return 0;
 }
 

@@ -126,20 +126,24 @@ namespace Produkcja.Tests
             Assert.Equal(-3, Drukuj("paragony"));
             Assert.Equal(new[] { "trline\tna,Kawa\tvt,0\tpr,1250\til,2\twa,2500\tjm,szt", "trcancel", "close" }, Papier().Skip(3));
 
-            Stanowisko.POS_StubSetStatus("trcancel", 0x10006);
+            Stanowisko.POS_StubSetStatus("trcancel", 0x430ABA);
+            Assert.Equal(-3, Drukuj("paragony"));
+            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel", "trcancel", "close" }, Papier());
+
+            Stanowisko.POS_StubSetStatus("trpayment", 0x10006);
             Assert.Equal(-4, Drukuj("paragony"));
-            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel", "close" }, Papier());
+            Assert.Equal(new[] { "trpayment\tty,0\tre,0\twa,2500", "close" }, Papier().Skip(4));
         }
 
         [Fact]
         public void BladPrzerywaWydrukIDajeZero()
         {
             Assert.Equal(0, Drukuj("rachunki"));
-            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel" }, Papier());
+            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel", "close" }, Papier());
 
             Stanowisko.POS_StubSetStatus("trinit", 5);
             Assert.Equal(0, Drukuj("paragony"));
-            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel", "trinit\tbm,1" }, Papier());
+            Assert.Equal(new[] { "open\tCOM1,9600,8,N,1,S", "trcancel", "trinit\tbm,1", "close" }, Papier());
         }
 
         [Fact]
