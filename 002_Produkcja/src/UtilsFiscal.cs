@@ -267,15 +267,16 @@ namespace Produkcja
                     lvCashAmount = lvCashAmount * 100;
                     double fdPozCountWhole = 0;
                     double.TryParse(lvRecord.Element("quantity").Value.ToString().Replace(".", ",").Trim(), out fdPozCountWhole);
-                    // The amount is the gross price in grosze multiplied by the quantity. For
-                    // example, 1250 × 2 gives 2500, and 1250 × 0.5 gives 625. This amount is also
-                    // added to the document total sent in trpayment and trend.
-                    double fdPozAmount = Math.Round(lvCashAmount * fdPozCountWhole, 2);
+                    // The amount is the gross price in grosze multiplied by the quantity and
+                    // rounded to whole grosze, halves up. For example, 1250 × 2 gives 2500, and
+                    // 210 × 0.505 gives 106. This amount is also added to the document total sent
+                    // in trpayment and trend.
+                    double fdPozAmount = Math.Round(lvCashAmount * fdPozCountWhole, MidpointRounding.AwayFromZero);
                     double fdPayment = fdPozAmount;
                     // The formatting turns the decimal comma into a dot and then strips ".0". This
-                    // relies on the integer result carrying no fraction, but it also removes a
-                    // ".0" found in the middle of a value, for example "1.05" becomes "15". The
-                    // price and the amount sent to the printer are therefore in grosze.
+                    // relies on the result carrying no fraction, since it would also remove a ".0"
+                    // found in the middle of a value. The price and the amount sent to the printer
+                    // are therefore in grosze.
                     string lvCashAmountS = lvCashAmount.ToString().Replace(',', '.').Replace(",0", "").Replace(".0", "");
                     string lvCashAmountS2 = fdPayment.ToString().Replace(',', '.').Replace(",0", "").Replace(".0", "");
                     string jmPoz = lvRecord.Element("unit").Value;

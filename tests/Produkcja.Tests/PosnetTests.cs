@@ -29,7 +29,7 @@ namespace Produkcja.Tests
         [Fact]
         public void ParagonDrukujeLinieISumeWGroszach()
         {
-            int wynik = UtilsFiscal.PrintFiscalReceiptThermal("1", "P/1", Stanowisko.Pozycje("Kawa;23;12.50;2;szt", "Cukier;8;3.20;0.5;kg"), 2, "", "paragony", "gotówka", "", null, Stanowisko.Stawki, false);
+            int wynik = UtilsFiscal.PrintFiscalReceiptThermal("1", "P/1", Stanowisko.Pozycje("Kawa;23;12.50;2;szt", "Cukier;8;3.20;0.5;kg", "Herbata;8;2.10;0.505;szt"), 3, "", "paragony", "gotówka", "", null, Stanowisko.Stawki, false);
 
             Assert.Equal(1, wynik);
             Assert.Equal(new[] {
@@ -38,8 +38,9 @@ namespace Produkcja.Tests
                 "trinit\tbm,1",
                 "trline\tna,Kawa\tvt,0\tpr,1250\til,2\twa,2500\tjm,szt",
                 "trline\tna,Cukier\tvt,1\tpr,320\til,0.5\twa,160\tjm,kg",
-                "trpayment\tty,0\tre,0\twa,2660",
-                "trend\tto,2660\tfp,2660\tfe,1",
+                "trline\tna,Herbata\tvt,1\tpr,210\til,0.505\twa,106\tjm,szt",
+                "trpayment\tty,0\tre,0\twa,2766",
+                "trend\tto,2766\tfp,2766\tfe,1",
                 "close" }, Papier());
         }
 
