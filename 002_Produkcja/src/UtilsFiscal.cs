@@ -297,12 +297,11 @@ namespace Produkcja
                 {
                     string lvFormaPlat = "6";
                     // Only the cash comparison strips diacritics, so both "gotówka" and "gotowka"
-                    // match. The card check looks for "karta " with a trailing space, which means
-                    // a bare "karta" falls through to the default "6". Transfer maps to "8" only
-                    // when czyOnline is true.
+                    // match. Any form holding "karta", such as "karta" or "karta Visa", is a card.
+                    // Transfer maps to "8" only when czyOnline is true.
                     if (RemoveDiacritics(lvFormaPlatnosci.Trim().ToLower()) == "gotowka") { lvFormaPlat = "0"; }
                     else
-                        if (lvFormaPlatnosci.Trim().ToLower().IndexOf("karta ") > -1) { lvFormaPlat = "2"; }
+                        if (lvFormaPlatnosci.Trim().ToLower().IndexOf("karta") > -1) { lvFormaPlat = "2"; }
                         else
                             if (lvFormaPlatnosci.Trim().ToLower() == "kredyt") { lvFormaPlat = "5"; }
                             else

@@ -96,7 +96,7 @@ namespace Produkcja.Tests
         public void FormyPlatnosciParagonu()
         {
             List<string> platnosci = new List<string>();
-            foreach (var (platnosc, online) in new[] { ("gotówka", false), ("gotowka", false), ("Karta Visa", false), ("przelew", true), ("przelew", false) })
+            foreach (var (platnosc, online) in new[] { ("gotówka", false), ("gotowka", false), ("Karta Visa", false), ("karta", false), ("przelew", true), ("przelew", false) })
             {
                 Assert.Equal(1, Drukuj("paragony", platnosc, "", online));
                 platnosci.Add(Papier().Single(l => l.StartsWith("trpayment")));
@@ -104,6 +104,7 @@ namespace Produkcja.Tests
             Assert.Equal(new[] {
                 "trpayment\tty,0\tre,0\twa,2500",
                 "trpayment\tty,0\tre,0\twa,2500",
+                "trpayment\tty,2\tre,0\twa,2500",
                 "trpayment\tty,2\tre,0\twa,2500",
                 "trpayment\tty,8\tre,0\twa,2500",
                 "trpayment\tty,6\tre,0\twa,2500" }, platnosci);
