@@ -1164,7 +1164,8 @@ namespace Produkcja
         /// <summary>
         /// Appends to a per-day file named after the short date in the current culture, with "/"
         /// and "\" turned into "_". The file lives in the ApplicationData folder, under a subfolder
-        /// named by nazwa.
+        /// named by nazwa. When that subfolder can't be made, the line goes to the ApplicationData
+        /// folder itself, after the reason.
         /// </summary>
         public static void LogInfo(string pmText)
         {
@@ -1179,7 +1180,7 @@ namespace Produkcja
             }
             catch (Exception exception)
             {
-                UtilsFiscal.LogInfo(exception.Message);
+                pmText = exception.Message + " $ " + pmText;
             }
             DateTime now = DateTime.Now;
             now = now.Date;

@@ -42,6 +42,24 @@ namespace Produkcja.Tests
             Assert.DoesNotContain("dzialanie " + znak, log);
             Assert.Contains("dzialanie " + znak, dzialania);
             Assert.DoesNotContain("info " + znak, dzialania);
+
+            // When the folder can't be made, the line goes to the ApplicationData folder itself.
+            string nazwa = UtilsFiscal.nazwa;
+            UtilsFiscal.nazwa = "plik " + znak;
+            string plik = Path.Combine(Path.GetDirectoryName(katalog), UtilsFiscal.nazwa);
+            File.WriteAllText(plik, "");
+            try
+            {
+                UtilsFiscal.LogInfo("bez katalogu " + znak);
+            }
+            finally
+            {
+                UtilsFiscal.nazwa = nazwa;
+                File.Delete(plik);
+            }
+            string logObok = Path.Combine(Path.GetDirectoryName(katalog), dzien + "_log.txt");
+            Assert.Contains("bez katalogu " + znak, File.ReadAllText(logObok));
+            File.Delete(logObok);
         }
 
         [Fact]
