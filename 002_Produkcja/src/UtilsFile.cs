@@ -15,8 +15,8 @@ namespace Produkcja
     {
        
         /// <summary>
-        /// Only the first bytes are inspected; the file is opened for reading and must exist,
-        /// otherwise FileStream throws to the caller.
+        /// Only the first bytes are inspected; the file is opened for reading only, sharing it with
+        /// any other reader or writer, and must exist, otherwise FileStream throws to the caller.
         /// </summary>
         public static System.Text.Encoding GetFileEncoding(string srcFile)
         {
@@ -25,7 +25,7 @@ namespace Produkcja
             byte[] buffer = new byte[5];
             // The stream is closed by hand, not with using, so if Read throws the file handle
             // stays open until the stream is finalized.
-            FileStream file = new FileStream(srcFile, FileMode.Open);
+            FileStream file = new FileStream(srcFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // A file shorter than five bytes leaves the rest of the buffer as zeros; no zero-based
             // pattern below can match that tail on its own, so the default encoding is returned.
             file.Read(buffer, 0, 5);
@@ -34,9 +34,9 @@ namespace Produkcja
             if (buffer[0] == 0xef && buffer[1] == 0xbb && buffer[2] == 0xbf)
                 enc = System.Text.Encoding.UTF8;
             else if (buffer[0] == 0xfe && buffer[1] == 0xff)
-                enc = System.Text.Encoding.Unicode;
+                enc = System.Text.Encoding.BigEndianUnicode;
             else if (buffer[0] == 0 && buffer[1] == 0 && buffer[2] == 0xfe && buffer[3] == 0xff)
-                enc = System.Text.Encoding.UTF32;
+                enc = new System.Text.UTF32Encoding(true, true);
             else if (buffer[0] == 0x2b && buffer[1] == 0x2f && buffer[2] == 0x76)
                 enc = System.Text.Encoding.UTF7;
 
@@ -275,7 +275,8 @@ namespace Produkcja
 
         /// <summary>
         /// The folder is named after the product name of the entry assembly; if that name is empty,
-        /// Path.Combine returns the local application data folder itself.
+        /// there is no such folder and null is returned, so that the local application data folder
+        /// itself is never taken for it.
         /// </summary>
         private static String UserConfigPathProductName
         {
@@ -286,6 +287,7 @@ namespace Produkcja
                 var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
                      Environment.SpecialFolderOption.Create);
                 var info = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location);
+                if (string.IsNullOrEmpty(info.ProductName)) return null;
                 var final = Path.Combine(local, info.ProductName);
 
                 return final;

@@ -107,9 +107,13 @@ namespace Produkcja.Tests
             File.WriteAllBytes(plik, new byte[] { 0xef, 0xbb, 0xbf, 0x41, 0x42 });
             Assert.Equal(Encoding.UTF8, UtilsFile.GetFileEncoding(plik));
             File.WriteAllBytes(plik, new byte[] { 0xfe, 0xff, 0x00, 0x41, 0x00 });
-            Assert.Equal(Encoding.Unicode, UtilsFile.GetFileEncoding(plik));
+            Assert.Equal(Encoding.BigEndianUnicode, UtilsFile.GetFileEncoding(plik));
             File.WriteAllBytes(plik, Encoding.ASCII.GetBytes("ABCDE"));
-            Assert.Equal(Encoding.Default, UtilsFile.GetFileEncoding(plik));
+            // A file that another reader holds open, letting no one write, is still read.
+            using (new FileStream(plik, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal(Encoding.Default, UtilsFile.GetFileEncoding(plik));
+            }
         }
     }
 }
