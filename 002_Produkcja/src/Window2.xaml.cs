@@ -235,13 +235,22 @@ namespace Produkcja
             else
             {
                 // Both keys and the app version go into the query string as typed, with no URL
-                // encoding; a download failure throws out of Validate and is not caught here.
+                // encoding; when the panel can't be reached the keys are not checked, so the form
+                // is not saved.
                 string url = UtilsFiscal.url + "/receipt/getitems?auth=" + tbKod.Text + "&apikey=" + tbKod2.Text + "&type=receipt&ver=" + Wersja;
                 string htmlCode = "";
-                using (WebClient client = new WebClient())
+                try
                 {
-                    htmlCode = client.DownloadString(url);
-                    htmlCode = htmlCode.Trim();
+                    using (WebClient client = new WebClient())
+                    {
+                        htmlCode = client.DownloadString(url);
+                        htmlCode = htmlCode.Trim();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    UtilsFiscal.LogInfo(ex.Message);
+                    s = s + "Nie można sprawdzić kodu drukarki w panelu programu: " + ex.Message + "\n";
                 }
                 // Only the exact trimmed reply "101" counts as a rejected key; any other reply
                 // passes.
@@ -402,23 +411,25 @@ namespace Produkcja
                 return;
             }
             try{
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_SerialPort");
-                ManagementObjectCollection searcherCollection = searcher.Get();
-
-                if (searcherCollection.Count > 0)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_SerialPort"))
+                using (ManagementObjectCollection searcherCollection = searcher.Get())
                 {
-                    // When several serial ports exist, each overwrites the fields, so the last one
-                    // listed is what stays shown.
-                    foreach(ManagementObject k in searcherCollection)
-					{
-                        tbN.Text = k["Name"].ToString(); 
-                        tbM.Text = k["Caption"].ToString();
-					}
+                    if (searcherCollection.Count > 0)
+                    {
+                        // When several serial ports exist, each overwrites the fields, so the last one
+                        // listed is what stays shown.
+                        foreach(ManagementObject k in searcherCollection)
+                        {
+                            tbN.Text = k["Name"].ToString(); 
+                            tbM.Text = k["Caption"].ToString();
+                            k.Dispose();
+                        }
+                    }
+                    else
+                    {
+                        tbN.Text =  "Brak podłączonego urządzenia";
+                    }              
                 }
-                else
-                {
-                    tbN.Text =  "Brak podłączonego urządzenia";
-                }              
 
                 
             }
