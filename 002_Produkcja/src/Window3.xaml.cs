@@ -91,11 +91,13 @@ namespace Produkcja
                         mail.Attachments.Add(attachment);
                     }
 
-                    SmtpClient smtp = new SmtpClient("smtp.helpdesk.example");
-                    smtp.Port = 25;
-                    smtp.Credentials = new NetworkCredential("help@helpdesk.example", "");
-                    smtp.EnableSsl = true;
-                    smtp.Send(mail);
+                    using (SmtpClient smtp = new SmtpClient("smtp.helpdesk.example"))
+                    {
+                        smtp.Port = 25;
+                        smtp.Credentials = new NetworkCredential("help@helpdesk.example", "");
+                        smtp.EnableSsl = true;
+                        smtp.Send(mail);
+                    }
 
                     string komunikat = "Wiadomość diagnostyczna wysłana poprawnie.";
                     UtilsFiscal.LogDzialania(komunikat);
@@ -107,8 +109,9 @@ namespace Produkcja
             }
             catch (Exception ex)
             {
-                // A failed send is only logged; the user sees no message, unlike on success.
+                // A failed send is logged and shown to the user, as success is.
                 UtilsFiscal.LogInfo("Błąd wysyłania e-maila: " + ex.Message.ToString());
+                MessageBox.Show("Błąd wysyłania e-maila: " + ex.Message.ToString());
             }
         }
         /// <summary>
@@ -117,9 +120,9 @@ namespace Produkcja
         public string getOperatingSystemInfo()
         {
             string zwroit = "Dane systemu operacyjnego:<br />";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
-
-            foreach (ManagementObject wmi in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
+            using (ManagementObjectCollection kolekcja = searcher.Get())
+            foreach (ManagementObject wmi in kolekcja)
             {
                 if (wmi["Caption"] != null)
                 {
@@ -133,6 +136,7 @@ namespace Produkcja
                 {
                     zwroit = zwroit + string.Format("Service Pack: " + wmi["CSDVersion"].ToString() + "<br />");
                 }
+                wmi.Dispose();
             }
             return zwroit;
         }
@@ -148,6 +152,7 @@ namespace Produkcja
                 {
                     zwr = zwr + string.Format(processor_name.GetValue("ProcessorNameString").ToString() + "<br />");
                 }
+                processor_name.Close();
             }
 
             return zwr;
