@@ -129,7 +129,7 @@ namespace Produkcja
         /// status at any step. lvNabywca is read only for invoices and must contain name, nip,
         /// address, zip, city and country; a missing element throws.
         /// </summary>
-        public static int PrintFiscalReceiptThermal(string lvId, string lvNumber, XElement lvRP, int lvCount, string lvDaneStopka, string lvTypDokument, string lvFormaPlatnosci, string lvTerminPlatnosci, XElement lvNabywca, XElement lvRecStawki,bool czyOnline)
+        public static int PrintFiscalReceiptPosnet(string lvId, string lvNumber, XElement lvRP, int lvCount, string lvDaneStopka, string lvTypDokument, string lvFormaPlatnosci, string lvTerminPlatnosci, XElement lvNabywca, XElement lvRecStawki,bool czyOnline)
         {
             int lvResult = -1;
             IntPtr hDevice = IntPtr.Zero;
@@ -504,7 +504,7 @@ namespace Produkcja
         /// payment arguments are not used. Returns 1 only when LBTREXIT returns 0. The port is
         /// always closed and the control always disposed in finally, even when the open failed.
         /// </summary>
-        public static int PrintFiscalReceiptThemo(string lvId, string lvNumber, XElement lvRP, int lvCount, string lvDaneStopka, string lvTypDokument, string lvFormaPlatnosci, string lvTerminPlatnosci, XElement lvNabywca, XElement lvRecStawki)
+        public static int PrintFiscalReceiptThermal(string lvId, string lvNumber, XElement lvRP, int lvCount, string lvDaneStopka, string lvTypDokument, string lvFormaPlatnosci, string lvTerminPlatnosci, XElement lvNabywca, XElement lvRecStawki)
         {
             int lvResult = 0;
             int lvReturn = -1;
@@ -910,11 +910,11 @@ namespace Produkcja
             string lvDrukarkaFiskalnaType = Settings.Default.Protokol.ToLower().Trim();
             if (lvDrukarkaFiskalnaType.Equals("thermal"))
             {
-                return PrintFiscalReceiptThemo(lvId, lvNumber, lvRP, lvCount, lvDaneStopka, lvTypDokument, lvFormaPlatnosci, lvTerminPlatnosci, lvNabywca, lvRecStawki);
+                return PrintFiscalReceiptThermal(lvId, lvNumber, lvRP, lvCount, lvDaneStopka, lvTypDokument, lvFormaPlatnosci, lvTerminPlatnosci, lvNabywca, lvRecStawki);
             }
             else if (lvDrukarkaFiskalnaType.Equals("posnet"))
             {
-                return PrintFiscalReceiptThermal(lvId, lvNumber, lvRP, lvCount, lvDaneStopka, lvTypDokument, lvFormaPlatnosci, lvTerminPlatnosci, lvNabywca, lvRecStawki, Settings.Default.CzyOnline);
+                return PrintFiscalReceiptPosnet(lvId, lvNumber, lvRP, lvCount, lvDaneStopka, lvTypDokument, lvFormaPlatnosci, lvTerminPlatnosci, lvNabywca, lvRecStawki, Settings.Default.CzyOnline);
             }
             else if (lvDrukarkaFiskalnaType.Equals("novitus"))
             {
@@ -925,19 +925,19 @@ namespace Produkcja
 
         /// <summary>
         /// Chooses a daily report routine based on the protocol setting. "thermal" uses the THERMAL
-        /// control, and "posnet" uses the Posnet path, whose method is confusingly named
-        /// ...Thermal. Novitus and unknown values do nothing. A null setting makes ToLower throw.
+        /// control, and "posnet" uses the Posnet library. Novitus and unknown values do nothing. A
+        /// null setting makes ToLower throw.
         /// </summary>
         public static void PrintFiscalDailyReport()
         {
             string lvDrukarkaFiskalnaType = Settings.Default.Protokol.ToLower().Trim();
             if (lvDrukarkaFiskalnaType.Equals("thermal"))
             {
-                PrintFiscalDailyReportThemo();
+                PrintFiscalDailyReportThermal();
             }
             else if (lvDrukarkaFiskalnaType.Equals("posnet"))//posnet
             {
-                PrintFiscalDailyReportThermal();
+                PrintFiscalDailyReportPosnet();
             }
             else if (lvDrukarkaFiskalnaType.Equals("novitus"))
             {
@@ -945,7 +945,7 @@ namespace Produkcja
         }
 
         
-        public static void PrintFiscalDailyReportThemo()
+        public static void PrintFiscalDailyReportThermal()
         {
             AxTHERMALLIBLib.AxThermalLib thePrinter = null;
             try
@@ -986,7 +986,7 @@ namespace Produkcja
         /// Opens the cash drawer through Posnet. The handles are closed and destroyed in finally,
         /// unless RequestFiscal already tore them down on one of its special status codes.
         /// </summary>
-        public static void OpenDrawerThermal()
+        public static void OpenDrawerPosnet()
         {
             IntPtr hDevice = IntPtr.Zero;
             IntPtr hLocalDevice = IntPtr.Zero;
@@ -1033,7 +1033,7 @@ namespace Produkcja
             }
             else if (lvDrukarkaFiskalnaType.Equals("posnet"))//posnet
             {
-                OpenDrawerThermal();             
+                OpenDrawerPosnet();             
             }
             else if (lvDrukarkaFiskalnaType.Equals("novitus"))
             {
@@ -1043,9 +1043,9 @@ namespace Produkcja
 
         /// <summary>
         /// Prints the Posnet daily report. The handles are closed afterwards, as in
-        /// OpenDrawerThermal.
+        /// OpenDrawerPosnet.
         /// </summary>
-        public static void PrintFiscalDailyReportThermal()
+        public static void PrintFiscalDailyReportPosnet()
         {
             IntPtr hDevice = IntPtr.Zero;
             IntPtr hLocalDevice = IntPtr.Zero;

@@ -18,7 +18,7 @@ namespace Produkcja.Tests
 
         private static int Drukuj(string typ, string platnosc = "gotówka", string stopka = "", bool online = false)
         {
-            return UtilsFiscal.PrintFiscalReceiptThermal("1", "FV/1", Stanowisko.Pozycje("Kawa;23;12.50;2;szt"), 1, stopka, typ, platnosc, "14 dni", Nabywca, Stanowisko.Stawki, online);
+            return UtilsFiscal.PrintFiscalReceiptPosnet("1", "FV/1", Stanowisko.Pozycje("Kawa;23;12.50;2;szt"), 1, stopka, typ, platnosc, "14 dni", Nabywca, Stanowisko.Stawki, online);
         }
 
         private static string[] Papier()
@@ -29,7 +29,7 @@ namespace Produkcja.Tests
         [Fact]
         public void ParagonDrukujeLinieISumeWGroszach()
         {
-            int wynik = UtilsFiscal.PrintFiscalReceiptThermal("1", "P/1", Stanowisko.Pozycje("Kawa;23;12.50;2;szt", "Cukier;8;3.20;0.5;kg", "Herbata;8;2.10;0.505;szt"), 3, "", "paragony", "gotówka", "", null, Stanowisko.Stawki, false);
+            int wynik = UtilsFiscal.PrintFiscalReceiptPosnet("1", "P/1", Stanowisko.Pozycje("Kawa;23;12.50;2;szt", "Cukier;8;3.20;0.5;kg", "Herbata;8;2.10;0.505;szt"), 3, "", "paragony", "gotówka", "", null, Stanowisko.Stawki, false);
 
             Assert.Equal(1, wynik);
             Assert.Equal(new[] {
