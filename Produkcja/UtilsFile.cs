@@ -192,7 +192,7 @@ namespace Produkcja
         {
            
 
-            bool Czt = false;
+            bool lvResult = false;
 
 
             try
@@ -221,19 +221,19 @@ namespace Produkcja
 
                 UtilsFiscal.LogInfo("Error: " + ex.Message);
 
-                // Czt becomes true only when the settings were unreadable and the folders were
+                // lvResult becomes true only when the settings were unreadable and the folders were
                 // then deleted; a readable configuration returns false.
                 if (UsunPlikKonfiguracji())
                     {
 
-                        Czt = true;
+                        lvResult = true;
                     
                     }
                
             }
 
           
-            return Czt;
+            return lvResult;
         }
 
 
@@ -243,7 +243,7 @@ namespace Produkcja
         /// </summary>
         private static bool UsunPlikKonfiguracji()
         {
-            bool Czt = false;
+            bool lvResult = false;
 
 
             try
@@ -258,7 +258,7 @@ namespace Produkcja
 
                 UtilsFiscal.LogInfo("Error: Poprawnie usunięto plik konfiguracyjny jeśli istniał");
 
-                Czt = true;
+                lvResult = true;
 
             }
             catch (Exception ex)
@@ -269,7 +269,7 @@ namespace Produkcja
             }
 
 
-            return Czt;
+            return lvResult;
         }
 
 
@@ -430,7 +430,7 @@ namespace Produkcja
         /// </summary>
         public static bool AddOrUpdateAppSettings(string key, string value)
         {
-            bool Czt = false;
+            bool lvResult = false;
 
             try
             {
@@ -455,7 +455,7 @@ namespace Produkcja
                 // old values until restart.
                 ConfigurationManager.RefreshSection(configFile.AppSettings.SectionInformation.Name);
 
-                Czt = true;
+                lvResult = true;
 
             }
             catch (Exception ex)
@@ -463,7 +463,7 @@ namespace Produkcja
                 UtilsFiscal.LogInfo("Error writing app settings: " + ex.Message + ex.StackTrace);
             }
 
-            return Czt;
+            return lvResult;
         }
 
 

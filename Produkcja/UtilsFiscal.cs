@@ -153,9 +153,9 @@ namespace Produkcja
                 if (hLocalDevice == IntPtr.Zero)
                 {
                     lvStatus = POS_GetError(hDevice);
-                    IntPtr pLali = POS_GetErrorString(lvStatus, "pl");
-                    string lvMessa = Marshal.PtrToStringAnsi(pLali);
-                    LogInfo(lvMessa + " $ " + pLali.ToString());
+                    IntPtr pMessage = POS_GetErrorString(lvStatus, "pl");
+                    string lvMessage = Marshal.PtrToStringAnsi(pMessage);
+                    LogInfo(lvMessage + " $ " + pMessage.ToString());
                 }
 
                 // trcancel runs first so that any transaction left open on the printer is
@@ -451,17 +451,17 @@ namespace Produkcja
                 return -3;}
             else if (lvStatus != 0 & valid)
             {
-                IntPtr pLali = POS_GetErrorString(lvStatus, "pl");
-                string lvMessa = Marshal.PtrToStringAnsi(pLali);
-                LogInfo(lvMessa + " $ " + pLali.ToString());
+                IntPtr pMessage = POS_GetErrorString(lvStatus, "pl");
+                string lvMessage = Marshal.PtrToStringAnsi(pMessage);
+                LogInfo(lvMessage + " $ " + pMessage.ToString());
                 POS_DestroyRequest(hRequest);
                 throw new Exception("status: " + lvStatus.ToString() + " - " + pmCommand + ": " + pmArgum);
             }
             else if (lvStatus != 0 & !valid)
             {
-                IntPtr pLali = POS_GetErrorString(lvStatus, "pl");
-                string lvMessa = Marshal.PtrToStringAnsi(pLali);
-                LogInfo(lvMessa + " $ " + pLali.ToString());
+                IntPtr pMessage = POS_GetErrorString(lvStatus, "pl");
+                string lvMessage = Marshal.PtrToStringAnsi(pMessage);
+                LogInfo(lvMessage + " $ " + pMessage.ToString());
             }
             POS_DestroyRequest(hRequest);
             return 1;
@@ -548,26 +548,26 @@ namespace Produkcja
                         double taxDel = 0;
                         double.TryParse(lvRecord.Element("tax").Value.ToString().Trim(), out taxDel);
                         string lvVat = GetPtu(vat, 0, lvRecStawki);
-                        double val = 0;
-                        double c2 = 0;
-                        double.TryParse(lvRecord.Element("brutto").Value.ToString().Replace(".", ",").Trim(), out c2);
-                        double val2 = 0;
-                        double.TryParse(lvRecord.Element("quantity").Value.ToString().Replace(".", ",").Trim(), out val2);
+                        double rabat = 0;
+                        double cena = 0;
+                        double.TryParse(lvRecord.Element("brutto").Value.ToString().Replace(".", ",").Trim(), out cena);
+                        double ilosc = 0;
+                        double.TryParse(lvRecord.Element("quantity").Value.ToString().Replace(".", ",").Trim(), out ilosc);
                         // Unlike the Posnet path, amounts here stay in złoty with two decimals.
                         // For example, 12.50 × 2 gives 25.00, and the price is formatted as
                         // "12.50".
-                        double totalSum = Math.Round(c2 * val2, 2);
+                        double totalSum = Math.Round(cena * ilosc, 2);
                         double fdPayment = totalSum;
 
                         bool normalnaCena = true;
-                        // val is always 0 here, so the discount branch and the rounding check
+                        // rabat is always 0 here, so the discount branch and the rounding check
                         // never run, and every line goes through the plain LBTRSLN call.
-                        if (val > 0)
+                        if (rabat > 0)
                         {
                             //wariant przy rabacie to sprawdzenie czy nie ma zaokrągleń które zmieniają wartość pozycji
                             double cNetto = 0;
                             double totalSumB = Math.Round(cNetto * (1 + taxDel / 100), 2);
-                            double totalSumC = Math.Round(totalSumB * val2, 2);
+                            double totalSumC = Math.Round(totalSumB * ilosc, 2);
                             if (totalSumC == totalSum)
                             {
                                 //jak taka sama to nie ma robic rabatu
@@ -575,21 +575,21 @@ namespace Produkcja
                             }
                         }
 
-                        if (val > 0 & normalnaCena)
+                        if (rabat > 0 & normalnaCena)
                         {
-                            double pozCena = totalSum / val2;
-                            double pozRabat = 100 - val;
+                            double pozCena = totalSum / ilosc;
+                            double pozRabat = 100 - rabat;
                             pozCena = pozCena * 100 / pozRabat;
-                            c2 = Math.Round(pozCena, 2);
-                            fdPayment = Math.Round(c2 * val2, 2);
-                            lvReturn = thePrinter.LBTRSLN((short)lvCounter, 2, 1, lvPozName, val2.ToString("0.000").Replace(',', '.'), lvVat, c2.ToString("0.00").Replace(',', '.'), fdPayment.ToString("0.00").Replace(',', '.'), val.ToString("0.00").Replace(',', '.'), "");
-                            LogInfo("LBTRSLN: " + lvReturn.ToString() + "|" + lvCounter.ToString() + "|rabat|" + lvPozName + "|" + val2.ToString("0.000").Replace(',', '.') + "|" + lvVat + "|" + c2.ToString("0.00").Replace(',', '.') + "|" + fdPayment.ToString("0.00").Replace(',', '.') + "|" + val.ToString("0.00").Replace(',', '.'));
+                            cena = Math.Round(pozCena, 2);
+                            fdPayment = Math.Round(cena * ilosc, 2);
+                            lvReturn = thePrinter.LBTRSLN((short)lvCounter, 2, 1, lvPozName, ilosc.ToString("0.000").Replace(',', '.'), lvVat, cena.ToString("0.00").Replace(',', '.'), fdPayment.ToString("0.00").Replace(',', '.'), rabat.ToString("0.00").Replace(',', '.'), "");
+                            LogInfo("LBTRSLN: " + lvReturn.ToString() + "|" + lvCounter.ToString() + "|rabat|" + lvPozName + "|" + ilosc.ToString("0.000").Replace(',', '.') + "|" + lvVat + "|" + cena.ToString("0.00").Replace(',', '.') + "|" + fdPayment.ToString("0.00").Replace(',', '.') + "|" + rabat.ToString("0.00").Replace(',', '.'));
                             suma = Math.Round(suma + totalSum, 2);
                         }
                         else
                         {
-                            lvReturn = thePrinter.LBTRSLN((short)lvCounter, 0, 0, lvPozName, val2.ToString("0.000").Replace(',', '.'), lvVat, c2.ToString("0.00").Replace(',', '.'), fdPayment.ToString("0.00").Replace(',', '.'), "0", "");
-                            LogInfo("LBTRSLN: " + lvReturn.ToString() + "|" + lvCounter.ToString() + "|" + lvPozName + "|" + val2.ToString("0.000").Replace(',', '.') + "|" + lvVat + "|" + c2.ToString("0.00").Replace(',', '.') + "|" + fdPayment.ToString("0.00").Replace(',', '.'));
+                            lvReturn = thePrinter.LBTRSLN((short)lvCounter, 0, 0, lvPozName, ilosc.ToString("0.000").Replace(',', '.'), lvVat, cena.ToString("0.00").Replace(',', '.'), fdPayment.ToString("0.00").Replace(',', '.'), "0", "");
+                            LogInfo("LBTRSLN: " + lvReturn.ToString() + "|" + lvCounter.ToString() + "|" + lvPozName + "|" + ilosc.ToString("0.000").Replace(',', '.') + "|" + lvVat + "|" + cena.ToString("0.00").Replace(',', '.') + "|" + fdPayment.ToString("0.00").Replace(',', '.'));
                             suma = suma + fdPayment;
                         }
                         lvCounter = lvCounter + 1;
@@ -740,25 +740,25 @@ namespace Produkcja
                     decimal vat = 0;
                     decimal.TryParse(lvRecord.Element("tax").Value.ToString().Trim(), out vat);
                     string lvVat = GetPtu(vat, 0, lvRecStawki);
-                    decimal val = 0;
-                    decimal c2 = 0;
-                    decimal.TryParse(lvRecord.Element("brutto").Value.ToString().Replace(".", ",").Trim(), out c2);
-                    decimal val2 = 0;
-                    decimal.TryParse(lvRecord.Element("quantity").Value.ToString().Replace(".", ",").Trim(), out val2);
-                    double dval2 = 0;
-                    double.TryParse(lvRecord.Element("quantity").Value.ToString().Replace(".", ",").Trim(), out dval2);
+                    decimal rabat = 0;
+                    decimal cena = 0;
+                    decimal.TryParse(lvRecord.Element("brutto").Value.ToString().Replace(".", ",").Trim(), out cena);
+                    decimal ilosc = 0;
+                    decimal.TryParse(lvRecord.Element("quantity").Value.ToString().Replace(".", ",").Trim(), out ilosc);
+                    double dIlosc = 0;
+                    double.TryParse(lvRecord.Element("quantity").Value.ToString().Replace(".", ",").Trim(), out dIlosc);
                     // The line value is computed in double and rounded by RoundToEx, then
                     // converted back to decimal. Here the price stays in złoty, not grosze.
-                    decimal totalSum = (decimal)UtilsRound.RoundToEx((double)val2 * (double)c2);
+                    decimal totalSum = (decimal)UtilsRound.RoundToEx((double)ilosc * (double)cena);
                     decimal fdPayment = totalSum;
 
                     bool normalnaCena = true;
-                    if (val > 0)
+                    if (rabat > 0)
                     {
                             //wariant przy rabacie to sprawdzenie czy nie ma zaokrągleń które zmieniają wartość pozycji
                             decimal cNetto = 0;
                             decimal totalSumB = (decimal)UtilsRound.RoundToEx((double)cNetto * (double)(1 + vat / 100));
-                            decimal totalSumC = (decimal)UtilsRound.RoundToEx((double)totalSumB * (double)val2);
+                            decimal totalSumC = (decimal)UtilsRound.RoundToEx((double)totalSumB * (double)ilosc);
                             if (totalSumC == totalSum)
                             {
                                 //jak taka sama to nie ma robic rabatu
@@ -767,19 +767,19 @@ namespace Produkcja
                     }
                     if (lvTypDokument.Equals("paragony"))
                     {
-                        if (val > 0 & normalnaCena)
+                        if (rabat > 0 & normalnaCena)
                         {
-                            decimal pozCena = totalSum / val2;
-                            decimal pozRabat = 100 - val;
+                            decimal pozCena = totalSum / ilosc;
+                            decimal pozRabat = 100 - rabat;
                             pozCena = pozCena * 100 / pozRabat;
-                            c2 = (decimal)UtilsRound.RoundToEx((double)pozCena);
-                            totalSum = (decimal)UtilsRound.RoundToEx((double)c2 * (double)val2);
-                            lvPF.ReceiptItemEx(lvPozName, lvVat, c2, dval2, "", totalSum, val, OICFPDiscountType.OICFP_DCT_PRSNTG);
+                            cena = (decimal)UtilsRound.RoundToEx((double)pozCena);
+                            totalSum = (decimal)UtilsRound.RoundToEx((double)cena * (double)ilosc);
+                            lvPF.ReceiptItemEx(lvPozName, lvVat, cena, dIlosc, "", totalSum, rabat, OICFPDiscountType.OICFP_DCT_PRSNTG);
                             suma = (decimal)UtilsRound.RoundToEx((double)suma + (double)fdPayment);
                         }
                         else
                         {
-                            lvPF.ReceiptItem(lvPozName, lvVat, c2, dval2, "", totalSum);
+                            lvPF.ReceiptItem(lvPozName, lvVat, cena, dIlosc, "", totalSum);
                             suma = suma + totalSum;
                         }
                     }
@@ -791,10 +791,10 @@ namespace Produkcja
                         lvIntItems = lvPF.CreateInvoiceItem();
                         lvIntItems.Name = lvPozName;
                         lvIntItems.Description = "";
-                        lvIntItems.Quantity = dval2;
+                        lvIntItems.Quantity = dIlosc;
                         lvIntItems.QuantityUnit = jm;
                         lvIntItems.TaxRate = lvVat;
-                        lvIntItems.Price = decimal.ToDouble(c2);
+                        lvIntItems.Price = decimal.ToDouble(cena);
                         lvIntItems.Value = decimal.ToDouble(totalSum);
                         LogInfo("Pozycja: " + lvIntItems.Name +  ", Quantity: " + lvIntItems.Quantity.ToString() + ", unit: " + lvIntItems.QuantityUnit + ", TaxRate: " + lvIntItems.TaxRate + ", Price: " + lvIntItems.Price.ToString() + ", Value: " + lvIntItems.Value.ToString());
                         bool lvR = lvPF.InvoicePrintItem(lvIntItems);
@@ -851,7 +851,7 @@ namespace Produkcja
                     // The timeout is raised to 60 s only for InvoiceClose. On the failure path the
                     // method returns before the old timeout is restored. That does not carry over
                     // to later calls, because a new printer object is created on each call.
-                    int tim = lvPF.Timeout;
+                    int lvTimeout = lvPF.Timeout;
                     lvPF.Timeout = 60000;
                     bool lvR = lvPF.InvoiceClose(lvInvParams);
                     if (!lvR)
@@ -871,7 +871,7 @@ namespace Produkcja
                         LogInfo("Wydruk ok");
                         lvResult = 1;
                     }
-                    lvPF.Timeout = tim;
+                    lvPF.Timeout = lvTimeout;
                 }
             }
             catch (Exception ex)
@@ -1004,9 +1004,9 @@ namespace Produkcja
                 if (hLocalDevice == IntPtr.Zero)
                 {
                     lvStatus = POS_GetError(hDevice);
-                    IntPtr pLali = POS_GetErrorString(lvStatus, "pl");
-                    string lvMessa = Marshal.PtrToStringAnsi(pLali);
-                    LogInfo(lvMessa);
+                    IntPtr pMessage = POS_GetErrorString(lvStatus, "pl");
+                    string lvMessage = Marshal.PtrToStringAnsi(pMessage);
+                    LogInfo(lvMessage);
                 }
                 // -3 and -4 mean RequestFiscal has already closed and destroyed both handles.
                 if (RequestFiscal(hDevice, hLocalDevice, "opendrwr", "") < 0) { hDevice = IntPtr.Zero; hLocalDevice = IntPtr.Zero; }
@@ -1063,9 +1063,9 @@ namespace Produkcja
                 if (hLocalDevice == IntPtr.Zero)
                 {
                     lvStatus = POS_GetError(hDevice);
-                    IntPtr pLali = POS_GetErrorString(lvStatus, "pl");
-                    string lvMessa = Marshal.PtrToStringAnsi(pLali);
-                    LogInfo(lvMessa);
+                    IntPtr pMessage = POS_GetErrorString(lvStatus, "pl");
+                    string lvMessage = Marshal.PtrToStringAnsi(pMessage);
+                    LogInfo(lvMessage);
                 }
                     // -3 and -4 mean RequestFiscal has already closed and destroyed both handles.
                     if (RequestFiscal(hDevice, hLocalDevice, "dailyrep", "") < 0) { hDevice = IntPtr.Zero; hLocalDevice = IntPtr.Zero; }

@@ -145,12 +145,12 @@ namespace Produkcja
                 Properties.Settings.Default.KodDrukarki2 = tbKod2.Text;
                 Properties.Settings.Default.Protokol = cbProtokol.Text;
                 Properties.Settings.Default.Dokument = cbDokument.Text;
-                int I;
+                int interwal;
                 // Validate has already checked the interval, so this parse succeeds whenever this
                 // branch runs.
-                if (Int32.TryParse(tbInterwal.Text, out I))
+                if (Int32.TryParse(tbInterwal.Text, out interwal))
                 {
-                    Properties.Settings.Default.Interwal = I;
+                    Properties.Settings.Default.Interwal = interwal;
                 }
 
                 Properties.Settings.Default.Bity = cbBity.Text;
@@ -164,12 +164,12 @@ namespace Produkcja
                 // protocol keeps the last saved driver untouched.
                 if (cbProtokol.Text == "Novitus") Properties.Settings.Default.PrinterDriverNovitus = cbNovitus.Text.Trim();
 
-                long ll;
+                long limit;
                 // A limit that does not parse as a long is silently ignored and the previous saved
                 // value stays.
-                if (long.TryParse(tbLimit.Text, out ll))
+                if (long.TryParse(tbLimit.Text, out limit))
                 {
-                    Properties.Settings.Default.Limit = ll;
+                    Properties.Settings.Default.Limit = limit;
                 }
 
                 Properties.Settings.Default.Save();
@@ -259,26 +259,26 @@ namespace Produkcja
                     s = s + "Kod drukarki jest niepoprawny, proszę podać prawidłowy kod drukarki dostępny w panelu programu.\n";
                 }
             }
-            bool blss = true;
+            bool interwalOk = true;
 
-            int limit;
-            bool isNumSS = Int32.TryParse(tbInterwal.Text, out limit);
-            if (!isNumSS)
+            int interwal;
+            bool isNum = Int32.TryParse(tbInterwal.Text, out interwal);
+            if (!isNum)
             {
-                blss = false;
+                interwalOk = false;
                 
             }
             else
             {
                 // The interval must be a whole number from 10 to 300 seconds inclusive; 9 and 301
                 // both fail.
-                if (limit < 10 || limit > 300)
+                if (interwal < 10 || interwal > 300)
                 {
-                    blss = false;
+                    interwalOk = false;
                 }
             }
 
-            if (!blss)
+            if (!interwalOk)
             {
                 s = s + "Interwał odpytywania jest niepoprawny, należy podać liczbę (od 10 sekund do 300 sekund (5 minut)).\n";
             }
@@ -287,7 +287,7 @@ namespace Produkcja
         }
         private void Window2_Load(object sender, EventArgs e)
         {
-            LoadControlPropertis();
+            LoadControlProperties();
         }
         
       
@@ -308,7 +308,7 @@ namespace Produkcja
         /// Runs on Loaded, after the constructor filled the lists, so saved values overwrite the
         /// defaults; each empty setting falls back to its own default.
         /// </summary>
-        private void LoadControlPropertis()
+        private void LoadControlProperties()
         {
             cbPort.Text = Properties.Settings.Default.PortCOM;
             if (string.IsNullOrEmpty(cbPort.Text))

@@ -63,9 +63,9 @@ namespace Produkcja
                             katalog = katalog + @"\" + UtilsFiscal.nazwa;
                         }
                     }
-                    catch (Exception exjr)
+                    catch (Exception ex)
                     {
-                        UtilsFiscal.LogInfo(exjr.Message);
+                        UtilsFiscal.LogInfo(ex.Message);
                     }
 
 
@@ -119,40 +119,40 @@ namespace Produkcja
         /// </summary>
         public string getOperatingSystemInfo()
         {
-            string zwroit = "Dane systemu operacyjnego:<br />";
+            string zwrot = "Dane systemu operacyjnego:<br />";
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
             using (ManagementObjectCollection kolekcja = searcher.Get())
             foreach (ManagementObject wmi in kolekcja)
             {
                 if (wmi["Caption"] != null)
                 {
-                    zwroit = zwroit + string.Format("System operacyjny: " + wmi["Caption"].ToString() + "<br />");
+                    zwrot = zwrot + string.Format("System operacyjny: " + wmi["Caption"].ToString() + "<br />");
                 }
                 if (wmi["OSArchitecture"] != null)
                 {
-                    zwroit =zwroit + string.Format("OS architektura: " + wmi["OSArchitecture"].ToString() + "<br />");
+                    zwrot =zwrot + string.Format("OS architektura: " + wmi["OSArchitecture"].ToString() + "<br />");
                 }
                 if (wmi["CSDVersion"] != null)
                 {
-                    zwroit = zwroit + string.Format("Service Pack: " + wmi["CSDVersion"].ToString() + "<br />");
+                    zwrot = zwrot + string.Format("Service Pack: " + wmi["CSDVersion"].ToString() + "<br />");
                 }
                 wmi.Dispose();
             }
-            return zwroit;
+            return zwrot;
         }
         public string getProcessorInfo()
         {
             string zwr = "Procesor: ";
             // Reads the first CPU core only; when the key or value is absent the result is just
             // the "Procesor: " label.
-            Microsoft.Win32.RegistryKey processor_name = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Hardware\Description\System\CentralProcessor\0", Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
-            if (processor_name != null)
+            Microsoft.Win32.RegistryKey processorKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Hardware\Description\System\CentralProcessor\0", Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
+            if (processorKey != null)
             {
-                if (processor_name.GetValue("ProcessorNameString") != null)
+                if (processorKey.GetValue("ProcessorNameString") != null)
                 {
-                    zwr = zwr + string.Format(processor_name.GetValue("ProcessorNameString").ToString() + "<br />");
+                    zwr = zwr + string.Format(processorKey.GetValue("ProcessorNameString").ToString() + "<br />");
                 }
-                processor_name.Close();
+                processorKey.Close();
             }
 
             return zwr;
