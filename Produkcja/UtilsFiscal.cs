@@ -144,7 +144,7 @@ namespace Produkcja
                 // The handle is created for RS232, and the COM settings string is built as
                 // "port,speed,8,N,1,S". If the speed setting fails to parse, it goes out as 0.
                 hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
-                POS_SetDebugLevel(hDevice, 0xFFFFFFFF - 1);
+                POS_SetDebugLevel(hDevice, POSNET_DEBUG_ALL - 1);
                 POS_SetDeviceParam(hDevice, POSNET_DEV_PARAM_COMSETTINGS, lvPort + "," + lvSpeed.ToString() + ",8,N,1,S");
                 hLocalDevice = POS_OpenDevice(hDevice);
                 // If the device fails to open, the error is only logged. The method still goes on
@@ -415,7 +415,7 @@ namespace Produkcja
                     }
                 }
             }
-            POS_PostRequest(hRequest, 0);
+            POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 2000);
 
             lvStatus = POS_GetRequestStatus(hRequest);
@@ -449,7 +449,7 @@ namespace Produkcja
                     LogInfo(ex.Message);
                 }
                 return -3;}
-            else if (lvStatus != 0 & valid)
+            else if (lvStatus != POSNET_STATUS_OK & valid)
             {
                 IntPtr pMessage = POS_GetErrorString(lvStatus, "pl");
                 string lvMessage = Marshal.PtrToStringAnsi(pMessage);
@@ -457,7 +457,7 @@ namespace Produkcja
                 POS_DestroyRequest(hRequest);
                 throw new Exception("status: " + lvStatus.ToString() + " - " + pmCommand + ": " + pmArgum);
             }
-            else if (lvStatus != 0 & !valid)
+            else if (lvStatus != POSNET_STATUS_OK & !valid)
             {
                 IntPtr pMessage = POS_GetErrorString(lvStatus, "pl");
                 string lvMessage = Marshal.PtrToStringAnsi(pMessage);
@@ -491,7 +491,7 @@ namespace Produkcja
             LogInfo("trcancel2");
             hRequest = POS_CreateRequest(hLocalDevice, "trcancel");
             LogInfo("trcancel3");
-            POS_PostRequest(hRequest, 0);
+            POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             LogInfo("trcancel4");
             POS_WaitForRequestCompleted(hRequest, 5000);
             LogInfo("trcancel5");
@@ -998,7 +998,7 @@ namespace Produkcja
                 int lvSpeed = -1;
                 int.TryParse(Settings.Default.PortPredkosc, out lvSpeed);
                 hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
-                POS_SetDebugLevel(hDevice, 0xFFFFFFFF - 1);
+                POS_SetDebugLevel(hDevice, POSNET_DEBUG_ALL - 1);
                 POS_SetDeviceParam(hDevice, POSNET_DEV_PARAM_COMSETTINGS, lvPort + "," + lvSpeed.ToString() + ",8,N,1,S");
                 hLocalDevice = POS_OpenDevice(hDevice);
                 if (hLocalDevice == IntPtr.Zero)
@@ -1057,7 +1057,7 @@ namespace Produkcja
                 int lvSpeed = -1;
                 int.TryParse(Settings.Default.PortPredkosc, out lvSpeed);
                 hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
-                POS_SetDebugLevel(hDevice, 0xFFFFFFFF - 1);
+                POS_SetDebugLevel(hDevice, POSNET_DEBUG_ALL - 1);
                 POS_SetDeviceParam(hDevice, POSNET_DEV_PARAM_COMSETTINGS, lvPort + "," + lvSpeed.ToString() + ",8,N,1,S");
                 hLocalDevice = POS_OpenDevice(hDevice);
                 if (hLocalDevice == IntPtr.Zero)
