@@ -305,7 +305,6 @@ namespace Produkcja
             {
                 var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
                      Environment.SpecialFolderOption.Create);
-                var info = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location);
                 var final = Path.Combine(local, "Produkcja");
 
                 return final;

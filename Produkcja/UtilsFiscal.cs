@@ -199,8 +199,7 @@ namespace Produkcja
                         // the argument string, so that the newline between the street and "zip
                         // city" stays part of the address value instead of being read as a
                         // parameter separator.
-                        List<string> lvListBuyer2 = new List<string>() { "na$$$" + lvBuyerName, "ad$$$" + lvBuyerData1 + "\n" + lvBuyerPostzip + " " + lvBuyerPostcity };
-                        lvListBuyer = lvListBuyer2;
+                        lvListBuyer = new List<string>() { "na$$$" + lvBuyerName, "ad$$$" + lvBuyerData1 + "\n" + lvBuyerPostzip + " " + lvBuyerPostcity };
                         if (!string.IsNullOrEmpty(lvDaneStopka))
                         {
                             string[] lvStopka = lvDaneStopka.Split(new string[] { "$$$" }, StringSplitOptions.RemoveEmptyEntries);
@@ -519,8 +518,7 @@ namespace Produkcja
                 thePrinter.CreateControl();
                 lvReturn = thePrinter.THLOpenPortEx(true, lvPort, lvSpeed);
                 LogInfo("THLOpenPortEx: " + lvReturn.ToString());
-                string lvTxt = "";
-                lvTxt = thePrinter.THLSendDLE();
+                string lvTxt = thePrinter.THLSendDLE();
                 LogInfo("THLSendDLE: " + lvTxt);
                 // The DLE status reply has to contain ONL=1 (printer online) before anything is
                 // sent. Otherwise the user is told the printer is offline and 0 is returned.
@@ -956,8 +954,7 @@ namespace Produkcja
                 int lvSpeed = -1;
                 int.TryParse(Settings.Default.PortPredkosc, out lvSpeed);
                 int lvReturn = thePrinter.THLOpenPortEx(true, lvPort, lvSpeed);
-                string lvTxt = "";
-                lvTxt = thePrinter.THLSendDLE();
+                string lvTxt = thePrinter.THLSendDLE();
 
                 if (lvTxt.IndexOf("ONL=1") > -1)
                 {
@@ -1182,9 +1179,7 @@ namespace Produkcja
             {
                 pmText = exception.Message + " $ " + pmText;
             }
-            DateTime now = DateTime.Now;
-            now = now.Date;
-            string str = now.ToShortDateString();
+            string str = DateTime.Now.Date.ToShortDateString();
             using (StreamWriter writer = File.AppendText(path + @"\" + str.Replace("/", "_").Replace(@"\", "_") + "_log.txt"))
             {
                 UtilsFiscal.Log(pmText, writer);

@@ -69,9 +69,7 @@ namespace Produkcja
                     }
 
 
-                    DateTime now = DateTime.Now;
-                    now = now.Date;
-                    string sd = now.ToShortDateString();
+                    string sd = DateTime.Now.Date.ToShortDateString();
                     // The log name comes from today's short date in the current culture, with '/'
                     // and '\' replaced by '_', so the attached file must follow the same naming or
                     // nothing is attached.
@@ -86,8 +84,7 @@ namespace Produkcja
                     // attachment.
                     if (System.IO.File.Exists(plikLog))
                     {
-                        Attachment attachment;
-                        attachment = new Attachment(plikLog);
+                        Attachment attachment = new Attachment(plikLog);
                         mail.Attachments.Add(attachment);
                     }
 
